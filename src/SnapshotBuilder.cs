@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using Mirage;
 using Newtonsoft.Json;
 using NuclearOption.Networking;
-using UnityEngine.SceneManagement;
 using UnityEngine;
 
 namespace NOTacMap
