@@ -578,6 +578,147 @@ namespace NOTacMap
             a.snapshot.units.Add(snap);
             b.builtIds.Add(id.Id);
         }
+
+        internal static string BuildJson() { return JsonConvert.SerializeObject(Build()); }
+
+        /// <summary>
+        /// Reads the game once into a snapshot, on the main thread. Without an HQ of your own (in a
+        /// menu, spectating) the lists stay empty and nothing else is read.
+        /// </summary>
+        internal static MapSnapshot Build()
+        {
+            var now = Time.realtimeSinceStartup;
+            var snapshot = new MapSnapshot { t = now, unitSystem = GameManager.imperialUnits ? "imperial" : "metric" };
+            var local = GameManager.LocalPlayer;
+            var hq = local?.HQ;
+            if (hq == null)
+                return snapshot;
+            var aircraft = local.Aircraft;
+
+            var a = new PassContext { localHq = hq, playerAircraft = aircraft, snapshot = snapshot };
+            seenIds.Clear();
+            incomingIds.Clear();
+            builtUnitIds.Clear();
+            var b = new PassSets { seen = seenIds, incomingMissileIds = incomingIds, builtIds = builtUnitIds };
+            // Missiles coming at you are found before any unit is added, since a unit is added
+            // only once and these must be added as incoming.
+            var units = Object.FindObjectsOfType<Unit>();
+            if (aircraft != null)
+                foreach (var unit in units)
+                    if (unit is Missile missile && missile.targetID == aircraft.persistentID)
+                        incomingIds.Add(missile.persistentID);
+            foreach (var id in incomingIds)
+                AddUnit(id, ref a, ref b);
+            foreach (var unit in units)
+                if (unit.NetworkHQ == hq)
+                    AddUnit(unit.persistentID, ref a, ref b);
+            foreach (var id in hq.trackingDatabase.Keys)
+                AddUnit(id, ref a, ref b);
+            foreach (var id in lastHeadings.Keys.Where(id => !builtUnitIds.Contains(id)).ToList())
+                lastHeadings.Remove(id);
+
+            if (aircraft != null)
+            {
+                var position = aircraft.GlobalPosition();
+                var speed = aircraft.rb != null ? aircraft.rb.velocity.magnitude : 0f;
+                snapshot.player = new PlayerSnapshot
+                {
+                    type = aircraft.definition != null ? aircraft.definition.unitName : aircraft.GetType().Name,
+                    isHelicopter = IsHelicopter(aircraft),
+                    speedKmh = Round1(speed * 3.6f),
+                    x = Round1(position.x),
+                    y = Round1(position.y),
+                    z = Round1(position.z),
+                    heading = Round1(aircraft.transform.eulerAngles.y),
+                };
+                FillPlayerJamming(aircraft, snapshot.player);
+
+                var selected = aircraft.currentStation;
+                snapshot.loadout = new List<LoadoutStation>();
+                for (int n = 0; n < aircraft.weaponStations.Count; n++)
+                {
+                    var station = aircraft.weaponStations[n];
+                    var info = station.WeaponInfo;
+                    snapshot.loadout.Add(new LoadoutStation
+                    {
+                        n = n,
+                        name = info.weaponName,
+                        air = info.airRating,
+                        surface = info.surfaceRating,
+                        radar = info.radarRating,
+                        gun = info.gun,
+                        bomb = info.bomb,
+                        ammo = station.Ammo,
+                        selected = station == selected,
+                        blast = BlastOfWeapon(info),
+                        reach = ReachOfWeapon(info),
+                    });
+                }
+                if (selected != null)
+                {
+                    // The game's range sum is redone at most once a second.
+                    if (now - lastWeaponRangeCalcTime >= 1f)
+                    {
+                        lastWeaponRangeCalcTime = now;
+                        lastLiveMaxRange = selected.WeaponInfo.GetMaxRange(speed, position.y);
+                    }
+                    snapshot.weaponRange = new WeaponRangeSnapshot
+                    {
+                        maxRange = lastLiveMaxRange,
+                        minAlignment = selected.WeaponInfo.minAlignment,
+                        armed = aircraft.weaponsArmed,
+                    };
+                    snapshot.bombImpact = BombImpactOf(aircraft, selected);
+                }
+
+                for (int i = 0; i < aircraft.markedTargets.Count; i++)
+                {
+                    var target = aircraft.markedTargets[i];
+                    if (!hq.TryGetKnownPosition(target, out var known))
+                        continue;
+                    hq.trackingDatabase.TryGetValue(target.persistentID, out var track);
+                    var lost = track != null && !track.Observed();
+                    snapshot.markedTargets.Add(new MarkedTargetSnapshot
+                    {
+                        id = target.persistentID.Id,
+                        lost = lost,
+                        lostFor = lost ? Round1(now - track.lastSeen) : 0f,
+                        x = Round1(known.x),
+                        y = Round1(known.y),
+                        z = Round1(known.z),
+                        name = target.unitName,
+                        isPrimary = i == 0,
+                    });
+                }
+            }
+
+            UpdateBlasts(snapshot);
+
+            foreach (var airbase in Object.FindObjectsOfType<Airbase>())
+            {
+                var place = airbase.GlobalPosition();
+                var airbaseSnap = new AirbaseSnapshot
+                {
+                    name = airbase.airbaseName,
+                    faction = FactionString(airbase.currentHQ),
+                    x = Round1(place.x),
+                    z = Round1(place.z),
+                    hangarsAvailable = airbase.hangarsAvailable,
+                };
+                foreach (var runway in airbase.runways)
+                    airbaseSnap.runways.Add(new RunwaySnapshot
+                    {
+                        startX = Round1(runway.start.x),
+                        startZ = Round1(runway.start.z),
+                        endX = Round1(runway.end.x),
+                        endZ = Round1(runway.end.z),
+                    });
+                snapshot.airbases.Add(airbaseSnap);
+            }
+            foreach (var waypoint in local.waypoints)
+                snapshot.waypoints.Add(new WaypointSnapshot { x = Round1(waypoint.x), z = Round1(waypoint.z) });
+            return snapshot;
+        }
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
         private struct PassContext
         {

@@ -120,6 +120,11 @@ public class Aircraft : Unit
     public bool gearDeployed;
     // Height above the ground below
     public float radarAlt;
+    public List<WeaponStation> weaponStations = new List<WeaponStation>();
+    // The selected station, or null
+    public WeaponStation currentStation;
+    public bool weaponsArmed;
+    public List<Unit> markedTargets = new List<Unit>();
 }
 
 public class Missile : Unit
@@ -171,6 +176,20 @@ public class WeaponInfo
     public GameObject weaponPrefab;
     public float massPerRound;
     public float muzzleVelocity;
+    // How well it does against air, surface and radar targets
+    public float airRating;
+    public float surfaceRating;
+    public float radarRating;
+    // How far it carries on its own, and how closely the aircraft must point at a target to fire
+    public float range;
+    public float minAlignment;
+
+    // Its own range, plus the ground that a round released at this speed covers while it falls
+    // from this height.
+    public float GetMaxRange(float speed, float altitude)
+    {
+        return range + speed * Mathf.Sqrt(2f * Mathf.Max(altitude, 0f) / 9.81f);
+    }
 }
 
 public class TrackingInfo
@@ -178,6 +197,8 @@ public class TrackingInfo
     // Where our side last saw the unit, and whether it sees it now
     public GlobalPosition lastPosition;
     public bool observed;
+    // The real time it was last seen
+    public float lastSeen;
 
     public GlobalPosition GetPosition() { return lastPosition; }
     public bool Observed() { return observed; }
@@ -206,6 +227,22 @@ public static class GameManager
 {
     // Null in a menu
     public static Player LocalPlayer;
+    // The player's units setting
+    public static bool imperialUnits;
+}
+
+public class Airbase : MonoBehaviour
+{
+    public string airbaseName;
+    public FactionHQ currentHQ;
+    public bool hangarsAvailable;
+    public List<Runway> runways = new List<Runway>();
+}
+
+public class Runway
+{
+    public GlobalPosition start;
+    public GlobalPosition end;
 }
 
 public static class DynamicMap
@@ -232,6 +269,9 @@ namespace NuclearOption.Networking
         public string PlayerName;
         public ulong CSteamID;
         public FactionHQ HQ;
+        // The aircraft this player flies, or null
+        public Aircraft Aircraft;
+        public List<GlobalPosition> waypoints = new List<GlobalPosition>();
 
         public string GetDisplayName(PlayerNameContext context) { return PlayerName; }
     }
