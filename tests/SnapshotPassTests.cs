@@ -68,12 +68,20 @@ public class SnapshotPassTests
         Track(contact, 4000, 1500, 4000, false);
         contact.transform.eulerAngles = new Vector3(0, 180, 0);
         Assert.Equal(90f, Built(contact).heading);
+        // A heading is kept only while its unit is built in every pass
+        ours.trackingDatabase.Remove(contact.persistentID);
+        SnapshotBuilder.Build();
+        Track(contact, 4000, 1500, 4000, false);
+        Assert.Equal(0f, Built(contact).heading);
         var own = Built(jet);
         Assert.Equal((0f, 1000f, "friendly"), (own.x, own.y, own.faction));
         Assert.Null(Built(untracked));
 
         me.HQ = null;
-        Assert.Empty(SnapshotBuilder.Build().units);
+        GameManager.imperialUnits = true;
+        var menu = SnapshotBuilder.Build();
+        GameManager.imperialUnits = false;
+        Assert.Equal(("imperial", 0), (menu.unitSystem, menu.units.Count));
     }
 
     [Fact]
