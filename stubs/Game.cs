@@ -211,12 +211,13 @@ public class FactionHQ
     // Our side knows where its own units are, and where its tracking last put the others.
     public bool TryGetKnownPosition(Unit unit, out GlobalPosition position)
     {
-        position = unit.GlobalPosition();
         if (unit.NetworkHQ == this)
+        {
+            position = unit.GlobalPosition();
             return true;
+        }
         var found = trackingDatabase.TryGetValue(unit.persistentID, out var info);
-        if (found)
-            position = info.GetPosition();
+        position = found ? info.GetPosition() : default;
         return found;
     }
 }
