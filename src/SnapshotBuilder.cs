@@ -68,11 +68,14 @@ namespace NOTacMap
                 if (radar.IsJammed())
                 {
                     snap.jammed = true;
-                    // Rounded to a tenth of a second, so 3.27 becomes 3.3.
-                    snap.jamAge = Round1(Time.realtimeSinceStartup - note.time);
-                    // Without a recorded jammer, jammedBy stays null and is left out.
+                    // The jammer and its time are recorded together. Without them, jamAge and
+                    // jammedBy stay null and are left out. The age is rounded to a tenth of a
+                    // second, so 3.27 becomes 3.3.
                     if (note.jammer != 0)
+                    {
+                        snap.jamAge = Round1(Time.realtimeSinceStartup - note.time);
                         snap.jammedBy = note.jammer;
+                    }
                 }
             }
             catch (System.Exception e)

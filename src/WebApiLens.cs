@@ -37,7 +37,7 @@ namespace NOTacMap
         [JsonProperty(DefaultValueHandling = DefaultValueHandling.Ignore)]
         public bool jammed;
 
-        // Seconds since the last jamming hit - absent when not jammed
+        // Seconds since the last jamming hit - absent when not jammed or no hit was seen
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public float? jamAge;
 
