@@ -485,11 +485,11 @@ namespace NOTacMap
         static readonly HashSet<PersistentID> incomingIds = new HashSet<PersistentID>();
 
         // Adds one unit to the snapshot, once per pass
-        static void AddUnit(PersistentID id, ref PassContext a, ref PassSets b)
+        static void AddUnit(PersistentID id, ref PassContext context, ref PassSets sets)
         {
             // Marked seen before the lookup, so an id that fails is not tried again in the same
             // pass.
-            if (!b.seen.Add(id))
+            if (!sets.seen.Add(id))
                 return;
             if (!UnitRegistry.TryGetUnit(id, out var unit) || unit == null || unit.disabled)
                 return;
@@ -497,7 +497,7 @@ namespace NOTacMap
             // Our side's tracked position when it has one - the last seen position for a
             // unit we cannot see right now - otherwise the unit's own.
             GlobalPosition position;
-            bool found = a.localHq.trackingDatabase.TryGetValue(id, out var info);
+            bool found = context.localHq.trackingDatabase.TryGetValue(id, out var info);
             if (found)
                 position = info.GetPosition();
             else
@@ -527,7 +527,7 @@ namespace NOTacMap
                 faction = faction,
                 isPlayer = faction == "friendly" && unit is Aircraft friendlyAircraft && friendlyAircraft.Player != null,
                 // Missiles coming at us
-                isIncomingMissile = b.incomingMissileIds.Contains(id),
+                isIncomingMissile = sets.incomingMissileIds.Contains(id),
                 speedKmh = ((unit is Missile || (faction == "friendly" && unit is Aircraft)) && unit.rb != null)
                     ? Round1(unit.rb.velocity.magnitude * 3.6f) : 0f,
                 x = Round1(position.x),
@@ -542,7 +542,7 @@ namespace NOTacMap
                 snap.blastRadius = BlastRadiusOf(missile.GetYield());
                 if (snap.blastRadius > 0f)
                     WatchNuke(id.Id, missile, snap.x, snap.z, snap.blastRadius, faction == "friendly");
-                snap.isMyMissile = a.playerAircraft != null && missile.owner == a.playerAircraft;
+                snap.isMyMissile = context.playerAircraft != null && missile.owner == context.playerAircraft;
                 snap.isFriendlyMissile = snap.faction == "friendly";
                 if (snap.isIncomingMissile && missile.owner != null)
                     snap.shooterId = missile.owner.persistentID.Id;
@@ -555,7 +555,7 @@ namespace NOTacMap
                 }
                 // The missile's target, where our side knows where it is
                 if (missile.targetID.TryGetUnit(out var target) && target != null && !target.disabled
-                    && a.localHq.TryGetKnownPosition(target, out var targetPosition))
+                    && context.localHq.TryGetKnownPosition(target, out var targetPosition))
                 {
                     snap.hasTarget = true;
                     snap.targetIsAircraft = target is Aircraft;
@@ -578,8 +578,8 @@ namespace NOTacMap
             // Missiles and buildings get no icon
             if (!(unit is Missile) && !(unit is Building))
                 UnitIconCapture.Want(unit.definition);
-            a.snapshot.units.Add(snap);
-            b.builtIds.Add(id.Id);
+            context.snapshot.units.Add(snap);
+            sets.builtIds.Add(id.Id);
         }
 
         internal static string BuildJson() { return JsonConvert.SerializeObject(Build()); }
@@ -598,11 +598,11 @@ namespace NOTacMap
                 return snapshot;
             var aircraft = local.Aircraft;
 
-            var a = new PassContext { localHq = hq, playerAircraft = aircraft, snapshot = snapshot };
+            var context = new PassContext { localHq = hq, playerAircraft = aircraft, snapshot = snapshot };
             seenIds.Clear();
             incomingIds.Clear();
             builtUnitIds.Clear();
-            var b = new PassSets { seen = seenIds, incomingMissileIds = incomingIds, builtIds = builtUnitIds };
+            var sets = new PassSets { seen = seenIds, incomingMissileIds = incomingIds, builtIds = builtUnitIds };
             // Missiles coming at you are found before any unit is added, since a unit is added
             // only once and these must be added as incoming.
             var units = Object.FindObjectsOfType<Unit>();
@@ -611,12 +611,12 @@ namespace NOTacMap
                     if (unit is Missile missile && missile.targetID == aircraft.persistentID)
                         incomingIds.Add(missile.persistentID);
             foreach (var id in incomingIds)
-                AddUnit(id, ref a, ref b);
+                AddUnit(id, ref context, ref sets);
             foreach (var unit in units)
                 if (unit.NetworkHQ == hq)
-                    AddUnit(unit.persistentID, ref a, ref b);
+                    AddUnit(unit.persistentID, ref context, ref sets);
             foreach (var id in hq.trackingDatabase.Keys)
-                AddUnit(id, ref a, ref b);
+                AddUnit(id, ref context, ref sets);
             foreach (var id in lastHeadings.Keys.Where(id => !builtUnitIds.Contains(id)).ToList())
                 lastHeadings.Remove(id);
 
