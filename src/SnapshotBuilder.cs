@@ -34,13 +34,12 @@ namespace NOTacMap
                 return note;
             note = new JamNote();
             jamNotes.Add(unit, note);
-            var remembered = note;
             unit.onJam += delegate(Unit.JamEventArgs args) {
                 if (args.jammingUnit != null)
                 {
-                    remembered.jammer = args.jammingUnit.persistentID.Id;
+                    note.jammer = args.jammingUnit.persistentID.Id;
                     // Real time since startup, so jamAge does not follow the game's time scale.
-                    remembered.time = Time.realtimeSinceStartup;
+                    note.time = Time.realtimeSinceStartup;
                 }
             };
             return note;
