@@ -721,14 +721,12 @@ namespace NOTacMap
                 snapshot.waypoints.Add(new WaypointSnapshot { x = Round1(waypoint.x), z = Round1(waypoint.z) });
             return snapshot;
         }
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
         private struct PassContext
         {
             public FactionHQ localHq;
             public Aircraft playerAircraft;
             public MapSnapshot snapshot;
         }
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
         private struct PassSets
         {
             public HashSet<PersistentID> seen;
