@@ -4,7 +4,7 @@ namespace NOTacMap
 {
     static class Kinematics
     {
-        const float Gravity = 9.81f;
+        internal const float Gravity = 9.81f;
 
         // Seconds until a body this high above the ground, climbing at this speed (negative when
         // sinking), reaches the ground under gravity alone, with no drag: the later root of

@@ -187,7 +187,7 @@ namespace NOTacMap
                 var position = aircraft.GlobalPosition() - Vector3.up * aircraft.definition.spawnOffset.y;
                 // The payload leaves at the aircraft's own velocity (less a quarter second of
                 // gravity) plus its muzzle speed along where the aircraft is pointed.
-                var velocity = aircraft.rb.velocity - Vector3.up * 9.81f * 0.25f + info.muzzleVelocity * aircraft.transform.forward;
+                var velocity = aircraft.rb.velocity - Vector3.up * Kinematics.Gravity * 0.25f + info.muzzleVelocity * aircraft.transform.forward;
                 var timeSinceRelease = 0.5f;
                 // Drag deceleration per square of speed: half the drag coefficient times air
                 // density times fin area, over mass. The density is taken at release height and
@@ -222,7 +222,7 @@ namespace NOTacMap
                     bombPath.Add(position);
                     // Velocity changes after the point is placed, so each step moves at the
                     // velocity from its start. Drag acts against the direction of motion.
-                    velocity -= (Vector3.up * 9.81f + velocity.normalized * normFac * velocity.sqrMagnitude)
+                    velocity -= (Vector3.up * Kinematics.Gravity + velocity.normalized * normFac * velocity.sqrMagnitude)
                         * timeSinceRelease;
                 }
                 if (!splashed)
